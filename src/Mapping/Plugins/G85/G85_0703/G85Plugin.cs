@@ -160,7 +160,29 @@ namespace Mapping.Plugins.G85.G85_0703
             };
         }
 
-       
+        /// <summary>
+        /// 计算良品数和各Bin数量
+        /// </summary>
+        private static (int GoodDevices, Dictionary<string, int> BinCounts) CalculateStatistics(WaferMapBase<TDie> waferMap, MapExportOptions options)
+        {
+            var binCounts = new Dictionary<string, int>();
+            int goodDevices = 0;
+
+            if (waferMap.DieDatas != null)
+            {
+                foreach (var die in waferMap.DieDatas)
+                {
+                    if (string.IsNullOrEmpty(die.BinCode))
+                        continue;
+
+                    binCounts[die.BinCode] = binCounts.TryGetValue(die.BinCode, out int count) ? count + 1 : 1;
+                    if (IsPassBin(die.BinCode, waferMap))
+                        goodDevices++;
+                }
+            }
+
+            return (goodDevices, binCounts);
+        }
 
         /// <summary>
         /// 判断是否为PASS Bin
