@@ -75,6 +75,41 @@ namespace Mapping.Plugins.G85.Tests
         }
 
         [Fact]
+        public void Import_ReadsExportedFileBack()
+        {
+            var map = Map(Grid);
+            map.MapLayout = new MapLayout { Row = 3, Column = 4, DieWidth = 500, DieHeight = 400, HorizontalSpacing = 510, VerticalSpacing = 410 };
+            map.BinDefinitions["1"] = new BinDefinition { BinCode = "1", BinQuality = "Pass", BinDescription = "Good" };
+            IImportExportPlugin plugin = new G85Plugin();
+            var path = TempFile();
+            Assert.True(plugin.Export(path, map, new ExportOptions { Format = "g85" }).Success);
+
+            var result = plugin.Import<WaferMapBase<DieData>>(path);
+
+            Assert.True(result.Success);
+            var layout = result.Data.MapLayout;
+            Assert.Equal((3, 4, 500d, 400d, 510d, 410d), (layout.Row, layout.Column, layout.DieWidth, layout.DieHeight, layout.HorizontalSpacing, layout.VerticalSpacing));
+            Assert.Equal(map.DieDatas.Select(d => (d.Row, d.Col, d.BinCode)), result.Data.DieDatas.Select(d => (d.Row, d.Col, d.BinCode)));
+            Assert.Equal(new[] { "1", "Z", "X", "W", "F" }, result.Data.BinDefinitions.Keys);
+            Assert.Equal(5, result.Data.BinDefinitions["1"].BinCount);
+            Assert.Equal("Good", result.Data.BinDefinitions["1"].BinDescription);
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void Import_ReportsDocumentWithoutDevice()
+        {
+            var path = TempFile();
+            File.WriteAllText(path, "<Map xmlns=\"http://www.semi.org\" />");
+
+            var result = new G85Plugin().Import<WaferMapBase<DieData>>(path);
+
+            Assert.False(result.Success);
+            Assert.StartsWith("G85导入失败: ", Assert.Single(result.Errors));
+            File.Delete(path);
+        }
+
+        [Fact]
         public void GenerateXml_HonoursOptionsAndInfersSize()
         {
             var options = new MapExportOptions

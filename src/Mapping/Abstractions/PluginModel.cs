@@ -51,5 +51,8 @@ namespace Mapping.Abstractions.PluginModel
     /// </summary>
     public class ImportResult<T>
     {
+        public bool Success { get; set; }
+        public T Data { get; set; }
+        public List<string> Errors { get; set; } = new List<string>();
     }
 }

@@ -602,7 +602,10 @@ namespace Mapping.Plugins.G85.G85_0703
                 if (stepSizeY == 0 && deviceSizeY > 0)
                     stepSizeY = deviceSizeY;
 
-
+                WaferMap.MapLayout.DieWidth = deviceSizeX;
+                WaferMap.MapLayout.DieHeight = deviceSizeY;
+                WaferMap.MapLayout.HorizontalSpacing = stepSizeX;
+                WaferMap.MapLayout.VerticalSpacing = stepSizeY;
             }
 
             private void ParseBinDefinitions(System.Xml.Linq.XElement device, System.Xml.Linq.XNamespace ns)
@@ -852,7 +855,18 @@ namespace Mapping.Plugins.G85
         }
         public ImportResult<T> Import<T>(string filePath, ImportOptions options = null)
         {
-            throw new NotSupportedException();
+            var result = new ImportResult<T>();
+            try
+            {
+                var parser = new G85_0703.SemiG85XmlWaferMapParser<DieData>();
+                parser.Parse(File.ReadAllText(filePath));
+                return new ImportResult<T> { Success = true, Data = (T)(object)parser.WaferMap };
+            }
+            catch (Exception ex)
+            {
+                result.Errors.Add($"G85导入失败: {ex.Message}");
+                return result;
+            }
         }
 
         
