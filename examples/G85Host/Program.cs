@@ -22,17 +22,7 @@ Console.WriteLine($"导入: Lot {map.LotId}, {map.MapLayout.Row} x {map.MapLayou
 foreach (var bin in map.BinSummary)
     Console.WriteLine($"  Bin {bin.Key}: {bin.Value}");
 
-var waferMap = new WaferMapBase<IDieData>
-{
-    WaferId = map.WaferId,
-    LotId = map.LotId,
-    DeviceName = map.DeviceName,
-    MapLayout = map.MapLayout,
-    BinDefinitions = map.BinDefinitions
-};
-waferMap.DieDatas.AddRange(map.DieDatas);
-
-var exported = plugin.Export(args[1], waferMap, new ExportOptions { Format = "g85" });
+var exported = plugin.Export(args[1], map, new ExportOptions { Format = "g85" });
 if (!exported.Success)
 {
     exported.Errors.ForEach(Console.WriteLine);

@@ -56,7 +56,7 @@ namespace Mapping.Plugins.G85.Tests
             Assert.Equal(5, counts["A"]);
             Assert.Equal(2, counts["X"]);
             Assert.Equal(4, counts["W"]);
-            Assert.Equal(0, counts["Z"]);
+            Assert.Equal(1, counts["Z"]);
             File.Delete(path);
         }
 
@@ -93,6 +93,8 @@ namespace Mapping.Plugins.G85.Tests
             Assert.Equal(new[] { "1", "Z", "X", "W", "F" }, result.Data.BinDefinitions.Keys);
             Assert.Equal(5, result.Data.BinDefinitions["1"].BinCount);
             Assert.Equal("Good", result.Data.BinDefinitions["1"].BinDescription);
+            Assert.True(plugin.Export(path, result.Data, new ExportOptions { Format = "g85" }).Success);
+            Assert.Equal(Grid, Device(File.ReadAllText(path)).Element(Semi + "Data").Elements(Semi + "Row").Select(r => r.Value));
             File.Delete(path);
         }
 
@@ -144,7 +146,7 @@ namespace Mapping.Plugins.G85.Tests
         }
 
         private const string SemiDoc =
-            "<Map xmlns=\"http://www.semi.org\" WaferId=\"W01\"><Device LotId=\"L1\" Rows=\"2\" Columns=\"3\">" +
+            "<Map xmlns=\"http://www.semi.org\" WaferId=\"W01\" SubstrateId=\"S01\"><Device LotId=\"L1\" Rows=\"2\" Columns=\"3\">" +
             "<Bin BinCode=\"1\" BinQuality=\"Pass\" BinCount=\"3\" /><Bin BinCode=\"X\" BinQuality=\"Fail\" BinCount=\"1\" />" +
             "<Data><Row><![CDATA[1X1]]></Row><Row><![CDATA[W1Z]]></Row></Data></Device></Map>";
 
@@ -160,6 +162,7 @@ namespace Mapping.Plugins.G85.Tests
             foreach (var map in new[] { semi.WaferMap, bare.WaferMap })
             {
                 Assert.Equal("L1", map.LotId);
+                Assert.Equal("S01", map.OtherInfo["SubstrateId"]);
                 Assert.Equal("1X1W1Z", string.Concat(map.DieDatas.OrderBy(d => d.Row).ThenBy(d => d.Col).Select(d => d.BinCode)));
                 var mark = map.DieDatas.Single(d => d.Row == 2 && d.Col == 3);
                 Assert.True(mark.IsMark);
@@ -191,6 +194,8 @@ namespace Mapping.Plugins.G85.Tests
             Assert.Equal(3, map.Device.Rows);
             Assert.Equal(5, map.Device.GoodDevices);
             Assert.Equal(Grid, map.Device.Data.Rows.Select(r => r.Value));
+            var standard = (G85MapData)new XmlSerializer(typeof(G85MapData)).Deserialize(new StringReader(SemiDoc.Replace("<Device ", "<Device WaferSize=\"200\" ")));
+            Assert.Equal("200", standard.Device.WaferSize);
         }
     }
 }

@@ -16,11 +16,7 @@ public class Device
     [XmlAttribute("LotId")]
     public string LotId { get; set; }
 
-    /// <summary>
-    /// The attribute name is lowercase unlike its neighbours, and XmlSerializer matches names
-    /// case-sensitively on read.
-    /// </summary>
-    [XmlAttribute("wafersize")]
+    [XmlAttribute("WaferSize")]
     public string WaferSize { get; set; }
 
     [XmlAttribute("DeviceSizeX")]

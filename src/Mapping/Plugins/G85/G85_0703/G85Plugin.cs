@@ -111,12 +111,10 @@ namespace Mapping.Plugins.G85.G85_0703
 
             if (waferMap.DieDatas != null && waferMap.DieDatas.Any())
             {
-                // The inferred size is the span from the smallest to the largest index, plus one.
-                // For example, rows 3 to 10 give 8 rows. Dies are still placed by their absolute
-                // Row/Col, so when indices do not start at 1, some dies fall outside this size and
-                // are dropped.
-                rows = waferMap.DieDatas.Max(d => d.Row) - waferMap.DieDatas.Min(d => d.Row) + 1;
-                columns = waferMap.DieDatas.Max(d => d.Col) - waferMap.DieDatas.Min(d => d.Col) + 1;
+                // Dies are placed by their absolute 1-based Row/Col, so the size runs up to the
+                // largest index. For example, rows 3 to 10 give 10 rows.
+                rows = waferMap.DieDatas.Max(d => d.Row);
+                columns = waferMap.DieDatas.Max(d => d.Col);
             }
             else
             {
@@ -289,12 +287,12 @@ namespace Mapping.Plugins.G85.G85_0703
             // Fiducial bin
             if (!bins.Any(b => b.BinCode == "Z"))
             {
-                // The fiducial bin gets no BinCount, so it is written as 0 even when the grid
-                // contains 'Z' cells.
+                int fiducialCount = stats.BinCounts.ContainsKey("Z") ? stats.BinCounts["Z"] : 0;
                 bins.Add(new Bin
                 {
                     BinCode = "Z",
                     BinQuality = "Fail",
+                    BinCount = fiducialCount,
                     BinDescription = "Fiducial"
                 });
             }
@@ -553,7 +551,7 @@ namespace Mapping.Plugins.G85.G85_0703
             private void ParseDeviceInfo(System.Xml.Linq.XElement device)
             {
                 // 基本信息
-                WaferMap.OtherInfo["SubstrateId"] = device.Attribute("SubstrateId")?.Value;
+                WaferMap.OtherInfo["SubstrateId"] = device.Parent?.Attribute("SubstrateId")?.Value;
                 WaferMap.LotId = device.Attribute("LotId")?.Value;
                 WaferMap.OtherInfo["ProductId"] = device.Attribute("ProductId")?.Value;
 
@@ -819,16 +817,14 @@ namespace Mapping.Plugins.G85
             var result = new ExportResult();
             try
             {
-                // If options is null, this line throws. The catch reports that as an export error
-                // instead of letting it propagate.
+                options ??= new ExportOptions { Format = "g85" };
                 switch (options.Format)
                 {
                    
                     case "g85":
-                        // The data is cast to WaferMapBase<IDieData>. Any other type becomes null
-                        // and fails inside the generator, which is reported through the catch
-                        // below.
-                        return ExportG85Xml(filePath,data as WaferMapBase<IDieData>, options);
+                        // A map of a concrete die type is copied to WaferMapBase<IDieData>. Any other
+                        // type fails in the copy, which is reported through the catch below.
+                        return ExportG85Xml(filePath,data as WaferMapBase<IDieData> ?? ToIDieDataMap((dynamic)data), options);
                     default:
                         result.Errors.Add($"不支持的格式: {options.Format}");
                         return result;
@@ -853,6 +849,20 @@ namespace Mapping.Plugins.G85
             // written.
             return new ExportResult { Success = true, FilePath = filePath, FileSize = xml.Length };
         }
+        // 转为IDieData晶圆地图
+        private static WaferMapBase<IDieData> ToIDieDataMap<TDie>(WaferMapBase<TDie> map) where TDie : IDieData
+        {
+            return new WaferMapBase<IDieData>
+            {
+                WaferId = map.WaferId,
+                DeviceName = map.DeviceName,
+                LotId = map.LotId,
+                MapLayout = map.MapLayout,
+                DieDatas = map.DieDatas.Cast<IDieData>().ToList(),
+                BinDefinitions = map.BinDefinitions
+            };
+        }
+
         public ImportResult<T> Import<T>(string filePath, ImportOptions options = null)
         {
             var result = new ImportResult<T>();
