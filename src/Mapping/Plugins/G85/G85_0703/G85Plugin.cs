@@ -838,11 +838,11 @@ namespace Mapping.Plugins.G85
            
         }
 
-        private ExportResult ExportG85Xml(string filePath,WaferMapBase<IDieData> wmb, ExportOptions options)
+        private ExportResult ExportG85Xml(string filePath,WaferMapBase<IDieData> waferMap, ExportOptions options)
         {
             // Export options are not passed on, so the generator always uses the default
             // MapExportOptions.
-            string xml = G85_0703.G85Generator<IDieData>.GenerateXml(wmb, null);
+            string xml = G85_0703.G85Generator<IDieData>.GenerateXml(waferMap, null);
                 File.WriteAllText(filePath,xml , Encoding.ASCII);
 
             // FileSize is the character count. Under ASCII this equals the number of bytes
